@@ -35,7 +35,7 @@ public sealed class TimeOffRepository(Database database)
         database.Write((connection, transaction) =>
         {
             using var delete = SqlValues.Command(connection, transaction,
-                "DELETE FROM time_off WHERE id = @id;", new("@id", SqlValues.ToDb(id)));
+                "DELETE FROM time_off WHERE id = @id;", ("@id", SqlValues.ToDb(id)));
             delete.ExecuteNonQuery();
         });
     }
