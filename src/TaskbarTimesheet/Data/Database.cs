@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using TaskbarTimesheet.Data.Sync;
 
 namespace TaskbarTimesheet.Data;
 
@@ -13,7 +14,7 @@ public sealed class Database
         connectionString = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate }.ToString();
         Write((connection, transaction) =>
         {
-            using var command = SqlValues.Command(connection, transaction, Schema);
+            using var command = SqlValues.Command(connection, transaction, Schema + Journal());
             command.ExecuteNonQuery();
         });
     }
@@ -45,6 +46,30 @@ public sealed class Database
         connection.Open();
         return connection;
     }
+
+    /// <summary>
+    /// Triggers that note every insert, update and delete of a shared table in sync_journal, keyed as ShareFolder keys its
+    /// rows; an update that moves a row's key notes the old key as a delete. Nothing is noted while another copy's rows go in.
+    /// </summary>
+    private static string Journal()
+        => string.Concat(ShareFolder.Tables.Select(t =>
+        {
+            var key = (string row) => $"json_array({string.Join(", ", t.Keys.Select(k => row + "." + k))})";
+            var note = (string row, string op) => $"INSERT INTO sync_journal (tbl, key, op) VALUES ('{t.Table}', {key(row)}, '{op}');";
+            const string quiet = "(SELECT importing FROM sync_state WHERE id = 1) = 0";
+            return $"""
+                CREATE TRIGGER IF NOT EXISTS {t.Table}_noted_insert AFTER INSERT ON {t.Table} WHEN {quiet}
+                BEGIN {note("NEW", "upsert")} END;
+                CREATE TRIGGER IF NOT EXISTS {t.Table}_noted_update AFTER UPDATE ON {t.Table} WHEN {quiet}
+                BEGIN
+                    INSERT INTO sync_journal (tbl, key, op) SELECT '{t.Table}', {key("OLD")}, 'delete' WHERE {key("OLD")} IS NOT {key("NEW")};
+                    {note("NEW", "upsert")}
+                END;
+                CREATE TRIGGER IF NOT EXISTS {t.Table}_noted_delete AFTER DELETE ON {t.Table} WHEN {quiet}
+                BEGIN {note("OLD", "delete")} END;
+
+                """;
+        }));
 
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS settings (id INTEGER PRIMARY KEY, json TEXT);

@@ -18,7 +18,7 @@ namespace TaskbarTimesheet.Data.Sync;
 public sealed class ShareFolder
 {
     /// <summary>Every table whose rows move between the copies, with the columns that identify a row in it.</summary>
-    private static readonly (string Table, string[] Keys)[] Tables =
+    internal static readonly (string Table, string[] Keys)[] Tables =
     [
         ("projects", ["id"]),
         ("project_fields", ["project_id", "position"]),
