@@ -1,6 +1,7 @@
 using TaskbarTimesheet.Core.Model;
 using TaskbarTimesheet.Data.Repositories;
 using TaskbarTimesheet.Data.Sync;
+using static TaskbarTimesheet.Data.Tests.Temp;
 
 namespace TaskbarTimesheet.Data.Tests;
 
@@ -43,6 +44,110 @@ public sealed class SyncTests
         Assert.Equal(0, folderB.Export());
 
         folderA.ExportSettings(new TrackingSettings { InvoicePrefix = "INV", ShareFolder = share });
-        Assert.Equal("INV", folderB.ImportSettings(new TrackingSettings())!.InvoicePrefix);
+        Assert.Equal(new TrackingSettings { InvoicePrefix = "INV" }, folderB.ImportSettings(new TrackingSettings()));
+    }
+
+    [Fact]
+    public void ForgottenNotesAreNotExportedUntilEverythingIsNotedAgain()
+    {
+        using var temp = new Temp();
+        var database = temp.Database();
+        var folder = new ShareFolder(database, Path.Combine(temp.Folder, "share"), "A", () => Nine);
+        new DayRemoteRepository(database).Set(Day, true);
+
+        ShareFolder.ForgetNotes(database);
+        Assert.Equal(0, folder.Export());
+
+        folder.NoteEverything();
+        Assert.Equal(1, folder.Export());
+    }
+
+    [Fact]
+    public void TidyKeepsTheFilesAnotherCopyHasNotApplied()
+    {
+        using var temp = new Temp();
+        var share = Path.Combine(temp.Folder, "share");
+        var (a, b) = (temp.Database("a.db"), temp.Database("b.db"));
+        var clock = Nine;
+        var folderA = new ShareFolder(a, share, "A", () => clock = clock.AddSeconds(1));
+        var folderB = new ShareFolder(b, share, "B", () => clock);
+        for (var day = 0; day < 11; day++)
+        {
+            new DayRemoteRepository(a).Set(Day.AddDays(day), true);
+            folderA.Export();
+            if (day == 4)
+            {
+                folderB.Import();
+            }
+        }
+
+        Assert.Equal(5, folderA.Tidy());
+        Assert.Equal(7, Directory.GetFiles(Path.Combine(share, "A"), "*.json").Length);
+        folderB.Import();
+        Assert.Equal(11, new DayRemoteRepository(b).ForDates(Day, Day.AddDays(10)).Count);
+    }
+
+    [Fact]
+    public void EndOlderRunningLinesEndsAllButTheLatestRunningSpan()
+    {
+        using var temp = new Temp();
+        var database = temp.Database();
+        var spans = new SegmentRepository(database);
+        var project = Guid.NewGuid();
+        foreach (var start in new[] { At(9), At(9, 30), At(8) })
+        {
+            spans.Restore(new Segment(Guid.NewGuid(), start, null, project, SegmentSource.Timer));
+        }
+
+        Assert.Equal(2, new ShareFolder(database, temp.Folder, "A", () => Nine).EndOlderRunningLines());
+        Assert.Equal([At(9, 30), At(9, 30), null], spans.Between(At(0), At(23)).Select(s => s.End));
+    }
+
+    [Fact]
+    public void ImportSettingsTakesOnlySettingsNewerThanItsOwn()
+    {
+        using var temp = new Temp();
+        var share = Path.Combine(temp.Folder, "share");
+        var folderA = new ShareFolder(temp.Database("a.db"), share, "A", () => Nine);
+        var folderB = new ShareFolder(temp.Database("b.db"), share, "B", () => Nine.AddHours(1));
+        folderA.ExportSettings(new TrackingSettings { InvoicePrefix = "A" });
+
+        Assert.Equal("A", folderB.ImportSettings(new TrackingSettings())!.InvoicePrefix);
+        Assert.Null(folderB.ImportSettings(new TrackingSettings()));
+        folderB.ExportSettings(new TrackingSettings { InvoicePrefix = "B" });
+        Assert.Null(folderB.ImportSettings(new TrackingSettings { InvoicePrefix = "B" }));
+    }
+
+    [Fact]
+    public void CatchUpSettingsFillsOnlyTheKeysItsOwnFileLacks()
+    {
+        using var temp = new Temp();
+        var share = Path.Combine(temp.Folder, "share");
+        new ShareFolder(temp.Database("a.db"), share, "A", () => Nine)
+            .ExportSettings(new TrackingSettings { InvoicePrefix = "A", InvoiceStart = 5 });
+        Directory.CreateDirectory(Path.Combine(share, "B"));
+        File.WriteAllText(Path.Combine(share, "B", "settings.state"),
+            """{"changedAt":"2026-12-07T10:00:00+00:00","settings":{"InvoicePrefix":"B"}}""");
+
+        var merged = new ShareFolder(temp.Database("b.db"), share, "B", () => Nine)
+            .CatchUpSettings(new TrackingSettings { InvoicePrefix = "B" });
+
+        Assert.Equal(new TrackingSettings { InvoicePrefix = "B", InvoiceStart = 5 }, merged);
+    }
+
+    [Fact]
+    public void SignsOfLifeNameTheOtherCopiesAndSkipAnUnreadableOne()
+    {
+        using var temp = new Temp();
+        var database = temp.Database();
+        new ShareFolder(database, temp.Folder, "A", () => Nine).WriteAlive("PC-A", At(8, 55));
+        new ShareFolder(database, temp.Folder, "B", () => Nine.AddMinutes(1)).WriteAlive("PC-B");
+        new ShareFolder(database, temp.Folder, "C", () => Nine).ExportSettings(new TrackingSettings());
+        File.WriteAllText(Path.Combine(temp.Folder, "C", "alive.state"), "{not json");
+        var own = new ShareFolder(database, temp.Folder, "B", () => Nine);
+
+        Assert.Equal([("PC-A", Nine, (DateTimeOffset?)At(8, 55))], own.ReadAliveWithInput());
+        Assert.Equal([("PC-A", Nine)], own.ReadAlive());
+        Assert.Equal(["C"], ShareFolder.PcsIn(temp.Folder));
     }
 }
