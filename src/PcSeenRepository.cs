@@ -5,8 +5,8 @@ namespace TaskbarTimesheet.Data.Repositories {
   public sealed class PcSeenRepository(Database database) {
     /// <summary>
     /// Rows only move forward in time: at keeps the larger of the stored and new value, and
-    /// last_input is replaced only when the new at is not older, so a late, stale report cannot
-    /// roll a PC back.
+    /// last_input is replaced only when the new at is not older and brings an input, so a late,
+    /// stale report cannot roll a PC back and a report without input keeps the stored one.
     /// </summary>
     public void Note(string pc, DateTimeOffset at, DateTimeOffset? lastInput = null) {
       ArgumentException.ThrowIfNullOrWhiteSpace(pc);
@@ -16,7 +16,7 @@ namespace TaskbarTimesheet.Data.Repositories {
           connection,
           transaction,
           "INSERT INTO pc_seen (pc, at, last_input) VALUES (@pc, @at, @input) " +
-          "ON CONFLICT (pc) DO UPDATE SET last_input = CASE WHEN excluded.at >= at THEN excluded.last_input ELSE last_input END, at = MAX(at, excluded.at);",
+          "ON CONFLICT (pc) DO UPDATE SET last_input = CASE WHEN excluded.at >= at THEN COALESCE(excluded.last_input, last_input) ELSE last_input END, at = MAX(at, excluded.at);",
           ("@pc", pc),
           ("@at", SqlValues.ToDb(at)),
           ("@input", lastInput is { } input ? SqlValues.ToDb(input) : DBNull.Value));

@@ -58,12 +58,13 @@ public sealed class SegmentRepository
         return started!;
     }
 
-    /// <summary>Exact round trip for the undo of a deletion.</summary>
+    /// <summary>Exact round trip for the undo of a deletion, its tag pick included.</summary>
     public void Restore(Segment segment)
     {
         ArgumentNullException.ThrowIfNull(segment);
         database.Write((connection, transaction) =>
         {
+            TagChoices.Note(connection, transaction, segment.Id, segment.ProjectId, segment.PickedFrom, segment.Start);
             using var command = SqlValues.Command(
                 connection,
                 transaction,

@@ -44,9 +44,10 @@ public sealed class LogTests
 
         seen.Note("A", At(10), At(9, 50));
         seen.Note("A", At(8), At(7));
+        seen.Note("A", At(11));
         seen.Note("B", At(9));
 
-        Assert.Equal(new Dictionary<string, DateTimeOffset> { ["A"] = At(10), ["B"] = At(9) }, seen.All());
+        Assert.Equal(new Dictionary<string, DateTimeOffset> { ["A"] = At(11), ["B"] = At(9) }, seen.All());
         Assert.Equal(new Dictionary<string, DateTimeOffset> { ["A"] = At(9, 50) }, seen.Inputs());
     }
 

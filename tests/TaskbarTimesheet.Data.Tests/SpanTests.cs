@@ -115,7 +115,7 @@ public sealed class SpanTests
     }
 
     [Fact]
-    public void UpdateBackToTheSpansOwnProjectKeepsItsPick()
+    public void UpdateBackToTheSpansOwnProjectAndRestoreAfterDeleteKeepItsPick()
     {
         using var temp = new Temp();
         var database = temp.Database();
@@ -125,6 +125,9 @@ public sealed class SpanTests
         var span = spans.Switch(new TagRef("Client", "Acme").ChoiceId, At(9), SegmentSource.Timer);
 
         spans.Update(span.Id, acme.Id, At(8), null);
+        var updated = spans.Open()!;
+        spans.Delete(span.Id);
+        spans.Restore(updated);
 
         Assert.Equal((At(8), "Acme"), (spans.Open()!.Start, spans.Open()!.PickedFrom!.Tags[0].Value));
     }
